@@ -34,7 +34,7 @@ run --bootstrap-verify extra
 check "unknown command or count starts nothing" '[ "$unknown" = "1 Unknown application verification command." ] && [ $rc = 1 ] && [ "$err" = "Unknown application verification command." ] && [ ! -e "$T/data" ]'
 
 run "two words" 'say "hi"' 'C:\dir\' 'a\\"b' "" last
-check "start relays the arguments intact" '[ $rc = 0 ] && [ "$(cat "$T/out")" = "$(printf "%s\n" "two words" "say \"hi\"" "C:\\dir\\" "a\\\\\"b" "" last)" ] && [ -f "$CACHE/SierraGameCompiler.exe" ]'
+check "start relays the arguments intact" '[ $rc = 0 ] && [ "$out" = "$(printf "%s\n" "two words" "say \"hi\"" "C:\\dir\\" "a\\\\\"b" "" last)" ] && [ -f "$CACHE/SierraGameCompiler.exe" ]'
 
 inode=$(stat -c %i "$CACHE"); run again
 check "a later start reuses the cache" '[ $rc = 0 ] && [ "$out" = again ] && [ "$(stat -c %i "$CACHE")" = $inode ] && [ $(ls -A "$CACHE/.." | wc -l) = 1 ]'
