@@ -146,11 +146,14 @@ internal static class DesktopBootstrap {
         string folder = Path.Combine(parent, BootstrapIdentity.ArchiveSha256);
         if (Directory.Exists(folder)) { VerifyFolder(folder, members); return folder; }
         // Extracting into a uniquely named staging folder and moving it keeps a half-written cache
-        // from ever appearing under the final name.
+        // from ever appearing under the final name; a staging folder left by a failed extraction or
+        // a lost race is removed.
         string staging = Path.Combine(parent, ".preparing-" + Guid.NewGuid().ToString("N"));
-        ExtractFresh(staging, members);
-        try { Directory.Move(staging, folder); }
-        catch (IOException) { if (!Directory.Exists(folder)) throw; VerifyFolder(folder, members); }
+        try {
+            ExtractFresh(staging, members);
+            try { Directory.Move(staging, folder); }
+            catch (IOException) { if (!Directory.Exists(folder)) throw; VerifyFolder(folder, members); }
+        } finally { if (Directory.Exists(staging)) Directory.Delete(staging, true); }
         // The cache is verified again right before launch, even when just extracted.
         VerifyFolder(folder, members);
         return folder;

@@ -39,6 +39,9 @@ check "start relays the arguments intact" '[ $rc = 0 ] && [ "$out" = "$(printf "
 inode=$(stat -c %i "$CACHE"); run again
 check "a later start reuses the cache" '[ $rc = 0 ] && [ "$out" = again ] && [ "$(stat -c %i "$CACHE")" = $inode ] && [ $(ls -A "$CACHE/.." | wc -l) = 1 ]'
 
+for i in 1 2 3 4 5 6 7 8; do XDG_DATA_HOME=$T/race mono "$E" race >/dev/null 2>&1 & done; rc=0; for p in $(jobs -p); do wait $p || rc=$?; done
+check "racing first starts all run and leave only the cache" '[ $rc = 0 ] && [ "$(ls -A "$T/race/JalveTo Software/Desktop Applications/sierra-game-compiler")" = $HASH ]'
+
 run
 check "start relays the exit code and standard error" '[ $rc = 2 ] && [ -z "$out" ] && [[ $err == usage:* ]]'
 
