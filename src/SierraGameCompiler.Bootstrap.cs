@@ -28,7 +28,7 @@ internal static class DesktopBootstrap {
     }
     private static string HashFile(string file) { using (FileStream stream = File.OpenRead(file)) return Hash(stream); }
     private static Stream Resource(string name) { Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(name); if (stream == null) throw new InvalidDataException("The application package is incomplete."); return stream; }
-    private static Member[] Manifest() {
+    private static Member[] Inventory() {
         using (Stream stream = Resource("desktop-inventory.json")) {
             // The length cap is checked before hashing so an oversized resource is refused without
             // being read; the hash is compared before any JSON is parsed.
@@ -186,7 +186,7 @@ internal static class DesktopBootstrap {
         // read them.
         bool internalMode = args.Length > 0 && args[0].StartsWith("--bootstrap-", StringComparison.Ordinal);
         try {
-            Member[] members = Manifest();
+            Member[] members = Inventory();
             if (args.Length == 1 && args[0] == "--bootstrap-verify") { VerifyArchive(members); Console.WriteLine(Json.Serialize(new { ok = true, product = BootstrapIdentity.ProductName, version = BootstrapIdentity.Version, files = members.Length, sha256 = BootstrapIdentity.ArchiveSha256, firstRunNesting = false })); return 0; }
             if (args.Length == 2 && args[0] == "--bootstrap-extract") { ExtractFresh(args[1], members); Console.WriteLine(Json.Serialize(new { ok = true, product = BootstrapIdentity.ProductName, version = BootstrapIdentity.Version, files = members.Length, folder = Path.GetFullPath(args[1]), firstRunNesting = false })); return 0; }
             if (args.Length == 2 && args[0] == "--bootstrap-verify-folder") { VerifyFolder(args[1], members); Console.WriteLine(Json.Serialize(new { ok = true, files = members.Length, firstRunNesting = false })); return 0; }
