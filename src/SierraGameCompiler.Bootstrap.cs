@@ -32,7 +32,7 @@ internal static class DesktopBootstrap {
         using (Stream stream = Resource("desktop-inventory.json")) {
             // The length cap is checked before hashing so an oversized resource is refused without
             // being read; the hash is compared before any JSON is parsed.
-            if (stream.Length > 16777216L || Hash(stream) != BootstrapIdentity.InventorySha256) throw new InvalidDataException("The application inventory failed verification.");
+            if (stream.Length > Json.MaxJsonLength || Hash(stream) != BootstrapIdentity.InventorySha256) throw new InvalidDataException("The application inventory failed verification.");
             // Hashing read the stream to its end, so it is rewound before deserializing.
             stream.Position = 0;
             using (StreamReader reader = new StreamReader(stream, Encoding.UTF8)) {
